@@ -140,7 +140,7 @@ namespace RalsaNo
 
                 // Assumes a packed 3-channel 8-bit buffer of height*width*3 bytes with no row
                 // padding; the layout field is not consulted.
-                Mat image = new Mat(defect_item.height, defect_item.width, MatType.CV_8UC3, defect_item.data);
+                Mat image = Mat.FromPixelData(defect_item.height, defect_item.width, MatType.CV_8UC3, defect_item.data);
                 // Clone copies the pixels into managed-owned memory; the wrapping Mat only borrows
                 // the native buffer, which is not assumed to outlive this callback.
                 cs_defect_info.array[i].image = image.Clone();
