@@ -110,7 +110,7 @@ namespace RalsaNo
             System.IntPtr intPtr = new System.IntPtr();
             if (System.IntPtr.Size == 8)
             {
-                intPtr = new System.IntPtr(start.ToInt64() + (long)offset);
+                intPtr = new System.IntPtr(start.ToInt64() + offset);
             }
             else if (System.IntPtr.Size == 4)
             {
