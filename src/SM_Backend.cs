@@ -145,7 +145,6 @@ namespace RalsaNo
                 // the native buffer, which is not assumed to outlive this callback.
                 cs_defect_info.array[i].image = image.Clone();
                 image.Dispose();
-                image = null;
                 cs_defect_info.array[i].array = new CSDefectDetail[defect_item.count];
                 Console.WriteLine("defect_item.count=" + defect_item.count);
                 for (int j = 0; j < defect_item.count; j++)
@@ -240,7 +239,6 @@ namespace RalsaNo
                     Console.WriteLine("cs_detail_info.array[i].defect_id:" + cs_detail_info.array[i].array[j].defect_id);
                 }
             }
-            cs_detail_info = null;
             Console.WriteLine("SM_Backend::callback - ");
         } 
 
