@@ -135,7 +135,8 @@ namespace RalsaNo
             {
                 cs_defect_info.array[i] = new CSDefectItem();
                 // Items sit contiguously in native memory, so item i starts at p_item_array +
-                // i*sizeof(DefectItem), e.g. i=2 with a 40-byte struct gives offset 80.
+                // i*sizeof(DefectItem), e.g. i=2 with the 32-byte struct of a 64-bit process
+                // gives offset 64.
                 DefectItem defect_item = (DefectItem)Marshal.PtrToStructure(getIntPtr(defect_info.p_item_array, Marshal.SizeOf(typeof(DefectItem)) * i), typeof(DefectItem));
 
                 // Assumes a packed 3-channel 8-bit buffer of height*width*3 bytes with no row
